@@ -6,7 +6,7 @@ TEXT ?= hello world
 test:
 	dotnet build tests -nologo -v:q
 	xvfb-run -a mono "$$(dotnet msbuild tests -getProperty:PkgXunit_runner_console)/tools/net48/xunit.console.exe" \
-		tests/bin/Debug/net48/ComInterfaceForLorbenor.Tests.dll -noshadow
+		tests/bin/Debug/net48/ComInterfaceForLorbenor.Tests.dll -noshadow -verbose
 
 # The loopback device: socat sends back what the port writes.
 example:
