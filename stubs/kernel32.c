@@ -297,7 +297,7 @@ BOOL ReadFile(int h, unsigned char *buffer, int count, int *read_count, int over
         wait = immediate ? 0 : total ? deadline - now_ms() : -1;
         if (total && wait <= 0)
             break;
-        if (!immediate && *read_count > 0 && to.ReadIntervalTimeout
+        if (*read_count > 0 && to.ReadIntervalTimeout
             && (wait < 0 || wait > to.ReadIntervalTimeout))
             wait = to.ReadIntervalTimeout;
         ready = poll(&pfd, 1, (int)(wait > 0x7FFFFFFF ? 0x7FFFFFFF : wait));
