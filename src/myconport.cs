@@ -206,7 +206,7 @@ namespace ComInterfaceForLorbenor
           #region 系统API，用于读取或写入串口
 
         // 系统API，用于读取串口
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool ReadFile(Int32 hFile,			            // handle of file to read
                byte[] lpBuffer,		// pointer to read buffer
                Int32 nNumberOfBytesToRead,	// number of bytes to read
@@ -246,7 +246,7 @@ namespace ComInterfaceForLorbenor
         #region 系统API，打开和关闭串口
 
         // 系统API，用于向串口写入
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool WriteFile(
             Int32 hFile,                    // handle to file to write to
             byte[] lpBuffer,    // pointer to data to write to file
@@ -447,10 +447,10 @@ namespace ComInterfaceForLorbenor
             SetDcbFlag(3, 0, ref dcb);   //fOutxDsrflow
             SetDcbFlag(4, 0, ref dcb);   //fDtrControl
             SetDcbFlag(6, 0, ref dcb);   //fDsrsensity
-            SetDcbFlag(9, 1, ref dcb);   //fTXContinueOnXoff
+            SetDcbFlag(7, 1, ref dcb);   //fTXContinueOnXoff
             SetDcbFlag(8, 0, ref dcb);   //fOutX
-            SetDcbFlag(10, 0, ref dcb);   //fINx
-            SetDcbFlag(11, 0, ref dcb);   //fErrorChar
+            SetDcbFlag(9, 0, ref dcb);   //fINx
+            SetDcbFlag(10, 0, ref dcb);   //fErrorChar
             SetDcbFlag(12, 0, ref dcb);   //fRtsControl
             SetDcbFlag(14, 0, ref dcb);   //fAbortOnError
 
@@ -626,10 +626,12 @@ namespace ComInterfaceForLorbenor
                         else
                             newRead[i] = ReadByte[i];
                     }
+                    CloseHandle(ovlCommPort.hEvent);
                 }
                 else
                 {
-                    uint err = GetLastError();
+                    uint err = (uint)Marshal.GetLastWin32Error();
+                    CloseHandle(ovlCommPort.hEvent);
 
                     // 997 is ERROR_IO_PENDING. The wait is on the port handle itself, for at most
                     // 5000 ms.
@@ -700,7 +702,7 @@ namespace ComInterfaceForLorbenor
                 Int32 bytenum = 0;
                 if (!WriteFile(hComm, WriteByte, WriteByte.Length, ref BytesWritten, 0))
                 {
-                    uint err = GetLastError();
+                    uint err = (uint)Marshal.GetLastWin32Error();
                     // 997 (ERROR_IO_PENDING) waits up to 5000 ms on the port handle. An error code
                     // of 0 is treated as success.
                     if (err == 997)
@@ -714,9 +716,11 @@ namespace ComInterfaceForLorbenor
                     else
                     {
                         // Any other error code throws, with the code included in the message.
+                        CloseHandle(ovlwriteCommPort.hEvent);
                         throw new ApplicationException("写串口失败！失败代码：" + err);
                     }
                 }
+                CloseHandle(ovlwriteCommPort.hEvent);
             }
             else
             {

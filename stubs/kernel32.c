@@ -67,9 +67,11 @@ struct port {
 static struct port ports[MAX_HANDLES];
 static __thread DWORD last_error;
 
+/* Mono's SetLastError marshalling reads errno on Linux, so the code goes there too. */
 static BOOL fail(DWORD code)
 {
     last_error = code;
+    errno = (int)code;
     return 0;
 }
 
@@ -208,6 +210,9 @@ BOOL SetCommState(int h, DCB *dcb)
     t.c_cflag |= CLOCAL | CREAD | sizes[dcb->ByteSize - 5] | parities[dcb->Parity];
     if (dcb->StopBits)
         t.c_cflag |= CSTOPB;
+    /* fOutX (bit 8) and fInX (bit 9): XON/XOFF flow control of output and of input. */
+    t.c_iflag &= ~(IXON | IXOFF);
+    t.c_iflag |= (dcb->flags & 0x100 ? IXON : 0) | (dcb->flags & 0x200 ? IXOFF : 0);
     cfsetspeed(&t, speeds[i].speed);
     if (tcsetattr(h, TCSANOW, &t) != 0)
         return fail_errno();

@@ -81,6 +81,11 @@ namespace ComInterfaceForLorbenor.Tests
                 Thread.Sleep(20);
         }
 
+        static int OpenHandles()
+        {
+            return Directory.GetFileSystemEntries("/proc/self/fd").Length;
+        }
+
         [Fact]
         public void WriteSendsTheBytesAndNonAsciiAsQuestionMark()
         {
@@ -89,6 +94,12 @@ namespace ComInterfaceForLorbenor.Tests
             {
                 port.Write("AT\u00e9");
                 Assert.Equal("AT?", pair.Receive(3));
+
+                int handles = OpenHandles();
+                for (int i = 0; i < 100; i++)
+                    port.Write("AT");
+                pair.Receive(200);
+                Assert.True(OpenHandles() - handles < 50, "each Write leaves a handle open");
             }
             finally { port.Close(); }
         }
@@ -105,6 +116,13 @@ namespace ComInterfaceForLorbenor.Tests
                 int read = 0;
                 Assert.Equal("x\u0014y", SerialPair.Within(() => port.Read(3, ref read)));
                 Assert.Equal(3, read);
+
+                int handles = OpenHandles();
+                pair.Send(new byte[100]);
+                WaitForBytes(port, 100);
+                for (int i = 0; i < 100; i++)
+                    port.Read(1, ref read);
+                Assert.True(OpenHandles() - handles < 50, "each Read leaves a handle open");
             }
             finally { port.Close(); }
         }
@@ -170,6 +188,7 @@ namespace ComInterfaceForLorbenor.Tests
                 string line = Stty();
                 Assert.Contains("speed 19200 baud", line);
                 Assert.Contains(" cstopb", line);
+                Assert.Contains("-ixoff", line);
                 Assert.Equal("串口被占用，不能打开串口！", Assert.Throws<ApplicationException>(() => Open()).Message);
             }
             finally { port.Close(); }
