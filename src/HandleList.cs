@@ -147,7 +147,7 @@ namespace ComInterfaceForLorbenor
         /// <summary>
         /// Returns -1 when the name is absent, the same value as INVALID_HANDLE_VALUE in myconport.
         /// </summary>
-        public int GetNoedValue(string nodeName)
+        public int GetNodeValue(string nodeName)
         {
             if (IsNull())
             {
