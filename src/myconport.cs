@@ -313,16 +313,16 @@ namespace ComInterfaceForLorbenor
             // in.
             if ((whichFlag == 4) || (whichFlag == 12))
             {
-                mask = (uint)0x03; //两位掩码（3）
+                mask = 0x03; //两位掩码（3）
             }
             else
                 if (whichFlag == 15)
                 {
-                    mask = (uint)0x1FFFF; //十七位的掩码
+                    mask = 0x1FFFF; //十七位的掩码
                 }
                 else
                 {
-                    mask = (uint)0x01; //一位的掩码
+                    mask = 0x01; //一位的掩码
                 }
 
             // The old field is cleared first, so writing 0 actually resets a bit that was set
@@ -342,7 +342,7 @@ namespace ComInterfaceForLorbenor
         #region 串口通讯参数
 
         // com端口（打开时必须指定）
-        private Int32 hComm = -1;
+        private Int32 hComm = INVALID_HANDLE_VALUE;
 
         #endregion
 
@@ -438,7 +438,7 @@ namespace ComInterfaceForLorbenor
                 byteStopBit = 2;
             dcb.StopBits = byteStopBit;
             // Uses the DCB parity codes 0 to 4, as listed on the Parity field.
-            dcb.Parity = (byte)Convert.ToInt16(iparity);
+            dcb.Parity = iparity;
 
             SetDcbFlag(0, 1, ref dcb);   //fbinary
             // Parity checking (bit 1) is switched on only when a parity other than none is chosen.
@@ -455,24 +455,21 @@ namespace ComInterfaceForLorbenor
             SetDcbFlag(14, 0, ref dcb);   //fAbortOnError
 
             dcb.wReserved = 0;
-            // Parsed as Int16, so the XonLim value here is 2048 and XoffLim below is 512.
-            dcb.XonLim = (ushort)Convert.ToInt16("2048"); //XonLim
-            dcb.XoffLim = (ushort)Convert.ToInt16("512"); //XoffLim          
+            dcb.XonLim = 2048; //XonLim
+            dcb.XoffLim = 512; //XoffLim          
             // These are the standard XON (0x11) and XOFF (0x13) characters. They are set even
             // though fOutX and fInX are off.
             dcb.XonChar = 0x11; //十进制是17
             dcb.XoffChar = 0x13;
             dcb.ErrorChar = 0x40;
             dcb.EofChar = 0x40; // 十进制是64
-            dcb.EvtChar = (byte)0x00; //EvtChar   
+            dcb.EvtChar = 0x00; //EvtChar   
             dcb.wReserved1 = 0;
 
             // 设置串口的通讯参数
 
             if (!SetCommState(hComm, ref dcb))
             {
-                uint ir = GetLastError();
-
                 throw new ApplicationException("DCB设置错误，请检查DCB结构！");
             }
 
@@ -576,7 +573,6 @@ namespace ComInterfaceForLorbenor
         /// <returns></returns>
         public int ByteNum()
         {
-            int Num = 0;
             COMSTAT comStat = new COMSTAT();
 
             Int32 lpErrors = 0;
@@ -584,8 +580,7 @@ namespace ComInterfaceForLorbenor
             // Besides reporting queue counts, ClearCommError also clears the port's error state,
             // so calling it has that side effect.
             ClearCommError(hComm, ref lpErrors, ref comStat);
-            Num = comStat.cbInQue;
-            return Num;
+            return comStat.cbInQue;
         }
 
         #endregion
@@ -604,7 +599,7 @@ namespace ComInterfaceForLorbenor
             byte[] ReadByte;
             // This one-byte buffer is what gets decoded when the read does not go through the
             // success branch.
-            byte[] newRead = new byte[1]; ;
+            byte[] newRead = new byte[1];
             if (hComm != INVALID_HANDLE_VALUE)
             {
                
@@ -650,7 +645,6 @@ namespace ComInterfaceForLorbenor
 
             theStopWatch.Stop();
             // ASCII decoding turns any byte above 0x7F into '?'.
-            string returnstr = System.Text.Encoding.ASCII.GetString(newRead); 
             return System.Text.Encoding.ASCII.GetString(newRead);
         }
         /// <summary>
@@ -699,7 +693,6 @@ namespace ComInterfaceForLorbenor
                  OVERLAPPED ovlwriteCommPort = new OVERLAPPED { };
                 ovlwriteCommPort.hEvent = CreateEvent(IntPtr.Zero, true, false, null);
                 Int32 BytesWritten = 0;
-                Int32 bytenum = 0;
                 if (!WriteFile(hComm, WriteByte, WriteByte.Length, ref BytesWritten, 0))
                 {
                     uint err = (uint)Marshal.GetLastWin32Error();
